@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -14,7 +15,7 @@ namespace ToolkitSupport.Tests
     {
         private const int Timeout = 10000;
         private readonly TestLog _log = new TestLog();
-        private readonly ConcurrentBag<ICommunication> _ends = new ConcurrentBag<ICommunication>();
+        private readonly List<ICommunication> _ends = new List<ICommunication>();
 
         public CommunicationTests()
         {
