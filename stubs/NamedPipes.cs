@@ -2,8 +2,8 @@
 // Linux has no message mode and refuses the server name "localhost", so on any system other than
 // Windows the project compiles this file, and these internal types are found in ToolkitSupport.IPC
 // before those of System.IO.Pipes. Each hands on to the framework's pipe of the same kind in byte
-// mode and adds only message mode (a length in front of each write) and a broken pipe once the
-// other end has closed.
+// mode and adds only message mode (a length in front of each write, read one message at a time
+// or, in byte read mode, as a stream of bytes) and a broken pipe once the other end has closed.
 using System;
 using System.IO;
 using System.IO.Pipes;
@@ -11,7 +11,7 @@ using System.IO.Pipes;
 namespace ToolkitSupport.IPC
 {
     /// <summary>
-    /// 管道流：按消息读写，对端关闭后断开
+    /// 管道流：按消息写，按 ReadMode 读，对端关闭后断开
     /// </summary>
     internal class PipeStream : Stream
     {
@@ -19,6 +19,9 @@ namespace ToolkitSupport.IPC
         private readonly object _writeLock = new object();
         private int _remaining;//当前消息还未读出的字节数
         private bool _broken;
+        private readonly byte[] _raw = new byte[4096];//已从管道读到、还未取走的字节
+        private int _rawStart;
+        private int _rawEnd;
 
         protected PipeStream(System.IO.Pipes.PipeStream inner)
         {
@@ -26,6 +29,11 @@ namespace ToolkitSupport.IPC
         }
 
         public bool IsConnected => !_broken && _inner.IsConnected;
+
+        /// <summary>
+        /// 读模式：Message 每次至多读一条消息；Byte 不分消息，已到的后续消息接着读出
+        /// </summary>
+        public PipeTransmissionMode ReadMode { get; set; }
 
         public override bool CanRead => _inner.CanRead;
 
@@ -42,46 +50,60 @@ namespace ToolkitSupport.IPC
         }
 
         /// <summary>
-        /// 读一条消息；缓冲区放不下的部分由后面的读取返回，对端关闭后返回 0
+        /// 读一条消息（字节模式下连同已到的后续消息）；缓冲区放不下的部分由后面的读取返回，对端关闭后返回 0
         /// </summary>
         public override int Read(byte[] buffer, int offset, int count)
         {
-            if (_remaining == 0)
+            var total = 0;
+            do
             {
-                var header = new byte[4];
-                if (!ReadFully(header, 0, header.Length))
+                if (_remaining == 0)
+                {
+                    var header = new byte[4];
+                    if (!ReadFully(header, 0, header.Length))
+                    {
+                        return 0;
+                    }
+                    _remaining = BitConverter.ToInt32(header, 0);
+                }
+                var num = Math.Min(count - total, _remaining);
+                if (!ReadFully(buffer, offset + total, num))
                 {
                     return 0;
                 }
-                _remaining = BitConverter.ToInt32(header, 0);
+                _remaining -= num;
+                total += num;
             }
-            var num = Math.Min(count, _remaining);
-            if (!ReadFully(buffer, offset, num))
-            {
-                return 0;
-            }
-            _remaining -= num;
-            return num;
+            while (ReadMode == PipeTransmissionMode.Byte && total < count && _rawStart < _rawEnd);
+            return total;
         }
 
         private bool ReadFully(byte[] buffer, int offset, int count)
         {
             while (count > 0)
             {
-                int num;
-                try
+                if (_rawStart == _rawEnd)
                 {
-                    num = _inner.Read(buffer, offset, count);
+                    int read;
+                    try
+                    {
+                        read = _inner.Read(_raw, 0, _raw.Length);
+                    }
+                    catch (IOException)
+                    {
+                        read = 0;
+                    }
+                    if (read == 0)
+                    {
+                        _broken = true;
+                        return false;
+                    }
+                    _rawStart = 0;
+                    _rawEnd = read;
                 }
-                catch (IOException)
-                {
-                    num = 0;
-                }
-                if (num == 0)
-                {
-                    _broken = true;
-                    return false;
-                }
+                var num = Math.Min(count, _rawEnd - _rawStart);
+                Array.Copy(_raw, _rawStart, buffer, offset, num);
+                _rawStart += num;
                 offset += num;
                 count -= num;
             }
@@ -138,6 +160,7 @@ namespace ToolkitSupport.IPC
             PipeTransmissionMode transmissionMode, PipeOptions options)
             : this(new System.IO.Pipes.NamedPipeServerStream(pipeName, direction, maxNumberOfServerInstances, PipeTransmissionMode.Byte, options))
         {
+            ReadMode = transmissionMode;
         }
 
         private NamedPipeServerStream(System.IO.Pipes.NamedPipeServerStream server) : base(server)

@@ -194,6 +194,8 @@ namespace ToolkitSupport.IPC
                     {
                         // Connect blocks with no timeout until a server instance is waiting.
                         obj.Connect();
+                        // 客户端默认按字节读，会把连着到的几条消息读成一次；按消息读才与前缀解析相符
+                        obj.ReadMode = PipeTransmissionMode.Message;
                         this.StartReadPipe(obj);
 
 

@@ -34,16 +34,19 @@ namespace ToolkitSupport.IPC
         {
             // Every stream is disposed, connected or not, including the one still waiting for a
             // client.
-            foreach (var pipe in _pipes)
+            lock (_pipes)
             {
-                if (pipe.IsConnected)
+                foreach (var pipe in _pipes)
                 {
-                    pipe.Disconnect();
-                    pipe.Close();
+                    if (pipe.IsConnected)
+                    {
+                        pipe.Disconnect();
+                        pipe.Close();
+                    }
+                    pipe.Dispose();
                 }
-                pipe.Dispose();
+                _pipes.Clear();
             }
-            _pipes.Clear();
             return true;
         }
 
@@ -74,7 +77,10 @@ namespace ToolkitSupport.IPC
                 // always waits.
                 NamedPipeServerStream pipe = new NamedPipeServerStream(this._pipeName, PipeDirection.InOut, maxNumberOfServerInstances: 50,
  transmissionMode: PipeTransmissionMode.Message, options: PipeOptions.Asynchronous);
-                this._pipes.Add(pipe);
+                lock (this._pipes)
+                {
+                    this._pipes.Add(pipe);
+                }
                 pipe.BeginWaitForConnection(OnAsyncCallback, pipe);
             }
             catch (Exception exp)
@@ -86,7 +92,7 @@ namespace ToolkitSupport.IPC
         protected void OnAsyncCallback(IAsyncResult ar)
         {
             // The wait callback may fire after Close disposed the pipe; EndWaitForConnection then
-            // throws and nothing restarts.
+            // throws, and as Close has emptied the list, nothing restarts.
             if (!ar.IsCompleted)
             {
                 return;
@@ -108,6 +114,18 @@ namespace ToolkitSupport.IPC
                     // connect at once.
                     this.CreateServer();
                     this.StartReadPipe(pipe);
+                }
+                else
+                {
+                    // 等待失败（如客户端连上即断开）：释放该实例，未关闭时（仍在列表中）再建一个等待实例
+                    pipe.Dispose();
+                    lock (this._pipes)
+                    {
+                        if (this._pipes.Remove(pipe))
+                        {
+                            this.CreateServer();
+                        }
+                    }
                 }
             }
         }
@@ -189,11 +207,23 @@ namespace ToolkitSupport.IPC
         public bool Send(string data)
         {
             // Broadcast: every connected client gets the message, and the result is always true.
-            foreach (var pipe in this._pipes)
+            NamedPipeServerStream[] pipes;
+            lock (this._pipes)
+            {
+                pipes = this._pipes.ToArray();
+            }
+            foreach (var pipe in pipes)
             {
                 if (pipe.IsConnected)
                 {
-                    PipeCommon.WriteString(pipe, data);
+                    try
+                    {
+                        PipeCommon.WriteString(pipe, data);
+                    }
+                    catch (Exception)
+                    {
+                        // 该客户端已断开，其余客户端照常发送
+                    }
                 }
             }
             return true;

@@ -79,8 +79,8 @@ namespace ToolkitSupport.Tests
             var atFirst = new BlockingCollection<string>();
             var atSecond = new BlockingCollection<string>();
             var first = Start(CommunicationType.Client, name, atFirst);
-            var second = Start(CommunicationType.Client, name, atSecond);
             WaitUntil(() => first.Send("first"));
+            var second = Start(CommunicationType.Client, name, atSecond);
             WaitUntil(() => second.Send("second"));
             Next(atServer);
             Next(atServer);
@@ -89,6 +89,36 @@ namespace ToolkitSupport.Tests
 
             Assert.Equal("to all", Next(atFirst));
             Assert.Equal("to all", Next(atSecond));
+
+            // 客户端还在处理上一条时连着到的两条，各成一条
+            var secondBusy = new ManualResetEventSlim();
+            second.ReceiveData += (sender, e) => secondBusy.Wait(Timeout);
+            server.Send("wait");
+            Assert.Equal("wait", Next(atSecond));
+            server.Send("one");
+            server.Send("two");
+            secondBusy.Set();
+            Assert.Equal("one", Next(atSecond));
+            Assert.Equal("two", Next(atSecond));
+
+            // 服务端还在处理 first 的消息时 first 已离开，其余客户端照常收到
+            var serverBusy = new ManualResetEventSlim();
+            server.ReceiveData += (sender, e) => serverBusy.Wait(Timeout);
+            first.Send("bye");
+            Assert.Equal("bye", Next(atServer));
+            first.Close();
+            Assert.True(server.Send("to the rest"));
+            serverBusy.Set();
+            Assert.Equal("to the rest", Next(atSecond));
+
+            // 一直广播，直到新连进来的客户端也收到
+            var atThird = new BlockingCollection<string>();
+            Start(CommunicationType.Client, name, atThird);
+            var deadline = DateTime.Now.AddMilliseconds(Timeout);
+            while (atThird.Count == 0)
+            {
+                Assert.True(server.Send("tick") && DateTime.Now < deadline);
+            }
         }
 
         [Fact]
