@@ -56,7 +56,7 @@ namespace ToolkitSupport.IPC
             return true;
         }
 
-        protected  int _readZeryCount = 0;
+        protected  int _readZeroCount = 0;
 
         /// <summary>
         /// 创建客户端
@@ -101,7 +101,7 @@ namespace ToolkitSupport.IPC
                             var num = ps.Read(buffer, 0, buffer.Length);
                             if (num > 0)
                             {
-                                _readZeryCount = 0;
+                                _readZeroCount = 0;
                                 // Fewer than 4 bytes cannot hold the length prefix, so the read is
                                 // ignored.
                                 if (num < 4)
@@ -126,10 +126,10 @@ namespace ToolkitSupport.IPC
                             }
                             else
                             {
-                                _readZeryCount++;
+                                _readZeroCount++;
                                 // Three zero-byte reads in a row, about 2 seconds apart, end the
                                 // loop and trigger a reconnect.
-                                if (_readZeryCount >= 3)//如果连续读了三次为0认为连接出现问题断开连接
+                                if (_readZeroCount >= 3)//如果连续读了三次为0认为连接出现问题断开连接
                                 {
                                     break;
                                 }
