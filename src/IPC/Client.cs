@@ -120,8 +120,7 @@ namespace ToolkitSupport.IPC
                                 // Blank or whitespace-only messages raise no event.
                                 if (!string.IsNullOrWhiteSpace(data))
                                 {
-                                    StringEventArgs arg = new StringEventArgs(data);
-                                    this.ReceiveData?.Invoke(this, arg);
+                                    this.ReceiveData?.Invoke(this, new StringEventArgs(data));
                                 }
                             }
                             else

@@ -172,8 +172,7 @@ namespace ToolkitSupport.IPC
                                 var data = Encoding.UTF8.GetString(buffer,4,msgLength);
                                 if (!string.IsNullOrWhiteSpace(data))
                                 {
-                                    StringEventArgs arg = new StringEventArgs(data);
-                                    this.ReceiveData?.Invoke(this, arg);
+                                    this.ReceiveData?.Invoke(this, new StringEventArgs(data));
                                 }
                             }else
                             {
