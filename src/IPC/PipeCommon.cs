@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO.Pipes;
 using System.Text;
-using System.Xml.Serialization;
 
 namespace ToolkitSupport.IPC
 {
